@@ -66,6 +66,10 @@ namespace MxConv
                         {
                             oStreamFile.WriteLine("Error:  Cant write to directory!");
                         }
+                        catch (PlatformNotSupportedException)
+                        {
+                            oStreamFile.WriteLine("Cant check the rights of the directory on this platform!");
+                        }
 
 
                         try
