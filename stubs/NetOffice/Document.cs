@@ -25,6 +25,7 @@ namespace NetOffice.WordApi
         readonly string sourcePath;
         readonly Dictionary<string, byte[]> parts = new Dictionary<string, byte[]>();
         readonly string mainPartName;
+        readonly string mainPartFolder;
         readonly string relationshipsName;
         readonly XDocument mainPart;
         readonly XDocument relationships;
@@ -54,7 +55,8 @@ namespace NetOffice.WordApi
             }
             mainPartName = ((string)officeDocument.Attribute("Target")).TrimStart('/');
             mainPart = LoadPart(mainPartName);
-            relationshipsName = Path.GetDirectoryName(mainPartName).Replace('\\', '/') + "/_rels/" + Path.GetFileName(mainPartName) + ".rels";
+            mainPartFolder = Path.GetDirectoryName(mainPartName).Replace('\\', '/') + "/";
+            relationshipsName = mainPartFolder + "_rels/" + Path.GetFileName(mainPartName) + ".rels";
             relationships = parts.ContainsKey(relationshipsName) ? LoadPart(relationshipsName) : new XDocument(new XElement(pr + "Relationships"));
             shapes = mainPart.Descendants(wp + "inline").Select(inline => new InlineShape(FindLink(inline))).ToList();
             InlineShapes = new InlineShapes(shapes);
@@ -155,7 +157,7 @@ namespace NetOffice.WordApi
             string extension = Path.GetExtension(linkedFile).TrimStart('.').ToLowerInvariant();
             string id = (string)link.Relationship.Attribute("Id");
             string media = "media/" + id + "." + extension;
-            parts[Path.GetDirectoryName(mainPartName).Replace('\\', '/') + "/" + media] = File.ReadAllBytes(linkedFile);
+            parts[mainPartFolder + media] = File.ReadAllBytes(linkedFile);
 
             link.Relationship.SetAttributeValue("Target", media);
             link.Relationship.SetAttributeValue("TargetMode", null);

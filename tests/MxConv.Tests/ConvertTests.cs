@@ -11,6 +11,8 @@ namespace MxConv.Tests
     // Starts MxConv.exe as the Tomcat service does: four full paths, under Mono, with the registry stand-in.
     public class ConvertTests
     {
+        static readonly string Exe = Setting("MxConvExe");
+        static readonly string Registry = Setting("Registry");
         static readonly byte[] Picture = { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 1, 2, 3 };
 
         readonly string dir = Directory.CreateTempSubdirectory("mxconv").FullName;
@@ -21,7 +23,7 @@ namespace MxConv.Tests
             File.WriteAllBytes(Path.Combine(dir, "picture.png"), Picture);
             string input = WriteDocx("in.docx");
 
-            Assert.Equal(2, Run(input, "out.docx", Setting("Registry")));
+            Assert.Equal(2, Run(input, "out.docx", Registry));
             using (ZipArchive docx = ZipFile.OpenRead(Path.Combine(dir, "out.docx")))
             {
                 string relationships = Read(docx.GetEntry("word/_rels/document.xml.rels").Open());
@@ -33,12 +35,12 @@ namespace MxConv.Tests
                 Assert.Equal(Picture, bytes.ToArray());
             }
 
-            Assert.Equal(2, Run(input, "out.html", Setting("Registry")));
+            Assert.Equal(2, Run(input, "out.html", Registry));
             string html = File.ReadAllText(Path.Combine(dir, "out.html"));
             Assert.Contains("<p>Fish &amp; Chips</p>", html);
             Assert.Contains("<p>Second paragraph</p>", html);
 
-            Assert.Equal(2, Run(input, "out.xml", Setting("Registry")));
+            Assert.Equal(2, Run(input, "out.xml", Registry));
             string xml = File.ReadAllText(Path.Combine(dir, "out.xml"));
             Assert.Contains("Fish &amp; Chips", xml);
             Assert.Contains("Second paragraph", xml);
@@ -48,16 +50,16 @@ namespace MxConv.Tests
         [Fact]
         public void ReportsMissingInputUnreadableInputAndMissingWord()
         {
-            Assert.Equal(10, Run(Path.Combine(dir, "missing.docx"), "out.html", Setting("Registry")));
+            Assert.Equal(10, Run(Path.Combine(dir, "missing.docx"), "out.html", Registry));
 
             string text = Path.Combine(dir, "text.docx");
             File.WriteAllText(text, "not a Word document");
-            Assert.Equal(11, Run(text, "out.html", Setting("Registry")));
+            Assert.Equal(11, Run(text, "out.html", Registry));
 
             string registry = Path.Combine(dir, "registry");
-            foreach (string file in Directory.GetFiles(Setting("Registry"), "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(Registry, "*", SearchOption.AllDirectories))
             {
-                string copy = Path.Combine(registry, Path.GetRelativePath(Setting("Registry"), file));
+                string copy = Path.Combine(registry, Path.GetRelativePath(Registry, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
@@ -70,7 +72,7 @@ namespace MxConv.Tests
             string status = Path.Combine(dir, "status.bin");
             File.Delete(status);
             ProcessStartInfo start = new ProcessStartInfo("mono");
-            start.ArgumentList.Add(Setting("MxConvExe"));
+            start.ArgumentList.Add(Exe);
             start.ArgumentList.Add(input);
             start.ArgumentList.Add(Path.Combine(dir, output));
             start.ArgumentList.Add(status);
