@@ -20,7 +20,7 @@ namespace MxConv
 
             oStreamFile = new StreamWriter(sLogPath + "\\DocConverterLog.txt");
             oStreamFile.AutoFlush = true;
-            SytemInfo(oStreamFile);
+            SystemInfo(oStreamFile);
 
             oStreamFile.WriteLine("");
 
@@ -181,7 +181,7 @@ namespace MxConv
             }
         }
 
-        void SytemInfo(StreamWriter oStreamFile)
+        void SystemInfo(StreamWriter oStreamFile)
         {
 
             //DateTime
