@@ -130,9 +130,7 @@ namespace MxConv
                         catch (Exception ex)
                         {
                             writeStatus(filenameStatus, 11);
-                            string message;
-                            message = "Error:        " + ex.Message + "    InnerException: " + ex.InnerException;
-                            oStreamFile.WriteLine(message);
+                            oStreamFile.WriteLine("Error:        " + ex.Message + "    InnerException: " + ex.InnerException);
                             wordApp.Quit(WdSaveOptions.wdDoNotSaveChanges);
                             wordApp.Dispose();
                             oStreamFile.WriteLine("close Word ok");
@@ -174,9 +172,7 @@ namespace MxConv
             }
             catch (Exception ex)
             {
-                string message;
-                message = "Error:        " + ex.Message + "    InnerException: " + ex.InnerException;
-                oStreamFile.WriteLine(message);
+                oStreamFile.WriteLine("Error:        " + ex.Message + "    InnerException: " + ex.InnerException);
 
             }
         }
@@ -185,8 +181,7 @@ namespace MxConv
         {
 
             //DateTime
-            string sDateTimeWrite = "Date/Time: " + DateTime.Now.ToString("yyyy.MM.dd hh:mm:ss");
-            oStreamFile.WriteLine(sDateTimeWrite);
+            oStreamFile.WriteLine("Date/Time: " + DateTime.Now.ToString("yyyy.MM.dd hh:mm:ss"));
 
             string installed_versions = "SOFTWARE\\Microsoft\\NET Framework Setup\\NDP";
             RegistryKey rk = Registry.LocalMachine.OpenSubKey(installed_versions);
@@ -194,7 +189,7 @@ namespace MxConv
 
             for (int i = 1; i <= (strSubKeyNames.Length - 1); i++)
             {
-                oStreamFile.WriteLine("Microsoft .NET Framework " + strSubKeyNames[i].ToString() + "  SP" + rk.OpenSubKey(strSubKeyNames[i]).GetValue("SP"));
+                oStreamFile.WriteLine("Microsoft .NET Framework " + strSubKeyNames[i] + "  SP" + rk.OpenSubKey(strSubKeyNames[i]).GetValue("SP"));
             }
             string wordPath = string.Empty;
             string exeName = "winword.exe";
